@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace TwitchChatVotingWindow
+{
+    public partial class App : Application
+    {
+    }
+
+}

@@ -1,0 +1,22 @@
+using System.Diagnostics;
+
+namespace TwitchChatVotingWindow
+{
+    public class Helper
+    {
+        protected internal Process GetGTAIVProcess()
+        {
+            try
+            {
+                // With no matching process, indexing [0] throws, so the catch returns null. With
+                // several, the first is returned.
+                Process process = Process.GetProcessesByName("GTAIV")[0];
+                return process;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace TwitchChatVotingWindow.VotingWindowConnection
+{
+	class SendLockables
+	{
+		/// <summary>
+		/// As a ushort, this bitfield holds at most 16 flags.
+		/// </summary>
+		internal ushort LastReceivedSeqId;
+		internal ushort AcksBitfield;
+	}
+}
