@@ -8,6 +8,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using Font = GTA.Font;
+using KeyEventArgs = GTA.KeyEventArgs;
+using Message = ChaosIVTwitchEditionReloaded.VotingWindowConnection.Message;
+using Timer = GTA.Timer;
 
 namespace ChaosIVTwitchEditionReloaded
 {
