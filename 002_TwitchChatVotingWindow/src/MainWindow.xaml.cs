@@ -649,7 +649,7 @@ namespace TwitchChatVotingWindow
                 this.CheckForUpdates(true);
 
                 // Start pipe server
-                this.pipeServer.Start(8000);
+                this.pipeServer.Start(8000, 1);
             }
             catch (Exception ex)
             {

@@ -567,6 +567,7 @@ namespace ChaosIVTwitchEditionReloaded
         {
             GTANative.ShowMessage("Could not connect to Voting Window. More info in Console.", (int)(1000 * 3.5f));
             Game.Console.Print("(!) ChaosIV - Could not connect to Voting Window. Make sure that the Voting Window is opened. (!)");
+            nUIConnectToTwitchItem.IsEnabled = true;
         }
 
         private void PipeClient_Disconnected(object sender, EventArgs e)
