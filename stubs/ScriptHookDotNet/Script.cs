@@ -43,7 +43,7 @@ namespace GTA
     public class Timer
     {
         private readonly Stopwatch clock = new Stopwatch();
-        private long nextTick;
+        private int lastTick;
 
         public Timer(int interval)
         {
@@ -58,16 +58,16 @@ namespace GTA
         public void Start()
         {
             clock.Restart();
-            nextTick = Interval;
+            lastTick = 0;
         }
 
         public void Stop() => clock.Stop();
 
         internal void Update()
         {
-            if (!clock.IsRunning || ElapsedTime < nextTick)
+            if (!clock.IsRunning || ElapsedTime - lastTick < Interval)
                 return;
-            nextTick += Interval;
+            lastTick += Interval;
             Tick?.Invoke(this, EventArgs.Empty);
         }
     }
