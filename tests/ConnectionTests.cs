@@ -114,9 +114,11 @@ namespace ChaosIVTwitchEditionReloaded.Tests
         {
             Connect();
 
-            SendFromWindow(MessageTypes.voteEffectResult, message => message.Add(false).Add("Blind"));
+            SendFromWindow(MessageTypes.voteEffectResult, message => message.Add(false).Add("Thunderstorm"));
             TickUntil(() => main.RecentEffects.Count == 1);
-            Assert.True(ChaosEffects.IsBlind);
+            Assert.Equal(GTA.Weather.ThunderStorm, GTA.World.Weather);
+
+            // An untimed effect stays listed, so whichever random effect comes is added.
 
             SendFromWindow(MessageTypes.voteEffectResult, message => message.Add(true).Add(""));
             TickUntil(() => main.RecentEffects.Count == 2);
@@ -167,6 +169,22 @@ namespace ChaosIVTwitchEditionReloaded.Tests
                 Assert.Equal(0, second.GetStream().Read(new byte[1], 0, 1));
                 Assert.Equal(1, server.ClientCount);
             }
+        }
+    }
+
+    public class ActionQueueTests : MainTest
+    {
+        [Fact]
+        public void ExecuteAllRunsEachActionOnceAndGoesOnPastOneThatThrows()
+        {
+            int runs = 0;
+            main.pipeClientActionQueue.Add(() => throw new InvalidOperationException("broken action"));
+            main.pipeClientActionQueue.Add(() => runs++);
+
+            main.pipeClientActionQueue.ExecuteAll();
+            main.pipeClientActionQueue.ExecuteAll();
+            Assert.Equal(1, runs);
+            Assert.Contains("broken action", Output);
         }
     }
 }

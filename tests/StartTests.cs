@@ -38,7 +38,7 @@ namespace ChaosIVTwitchEditionReloaded.Tests
         public void TimerBarIsDrawnInTheFillColourAtTheTop()
         {
             main.allowVoting = true;
-            main.deployEffectTimer.Interval = 400;
+            main.deployEffectTimer.Interval = 1000;
             main.deployEffectTimer.Start();
             Thread.Sleep(200);
 
