@@ -34,7 +34,7 @@ namespace ChaosIVTwitchEditionReloaded.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, ModSettings.path), "[Effects]\nBlind=false\n");
+            File.WriteAllText(Path.Combine(folder, ModSettings.path), "[Effects]\nNo HUD=false\n");
             string oldFolder = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(folder);
             Main main;
@@ -47,7 +47,7 @@ namespace ChaosIVTwitchEditionReloaded.Tests
                 Directory.SetCurrentDirectory(oldFolder);
             }
 
-            Assert.Null(ChaosEffects.GetEffect("Blind"));
+            Assert.Null(ChaosEffects.GetEffect("No HUD"));
             List<BaseElement> items = MainTest.Field<List<BaseElement>>(MainTest.Field<UIMenu>(main, "nUIEffectsMenu"), "items");
             Assert.Equal(ChaosEffects.Effects.Select(effect => effect.Name), items.Skip(1).Select(item => item.Text));
             Assert.Equal(14, ChaosEffects.Effects.Count);
