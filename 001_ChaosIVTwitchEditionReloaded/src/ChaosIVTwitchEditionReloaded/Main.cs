@@ -777,7 +777,7 @@ namespace ChaosIVTwitchEditionReloaded
                     if (effect1.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 432, (float)(((double)((effect1).Timer.Interval - (effect1).Timer.ElapsedTime) / (effect1).Timer.Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
                     e.Graphics.DrawText(effect1.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize1.Width / 2), Game.Resolution.Height / 2 - 445, textSize1.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                 }
-                if (RecentEffects.Count == 3)
+                if (RecentEffects.Count >= 3)
                 {
                     ChaosEffects.Effect effect2 = RecentEffects[2];
                     // The effect with ID 112 shows its name only while DisplayFakeCrashEffectName
