@@ -521,10 +521,10 @@ namespace TwitchChatVotingWindow
                 {
                     if(!e.Cancelled)
                     {
-                        // String.Compare works on the raw version text, and only a result of
-                        // exactly 1 counts as newer, for example "0.9.0" against "0.8.1".
-                        int Result = String.Compare(e.Result, this.currentModVersion);
-                        if(Result == 1)
+                        // The versions are compared number by number, so "0.10.0" is newer than
+                        // "0.8.1"; text that is no version counts as no update.
+                        Version newestVersion;
+                        if(Version.TryParse(e.Result.Trim(), out newestVersion) && newestVersion > new Version(this.currentModVersion))
                         {
                             // New version available
                             Console.WriteLine("Version {0} of ChaosIV available!", e.Result);

@@ -59,8 +59,8 @@ namespace TwitchChatVotingWindow.UserControls
 
 		public int ItemNumber
 		{
-			// Parses only the first character, so "3." reads back as 3.
-			get { return int.Parse(ItemNumberLabel.Text.Substring(0, 1)); }
+			// Parses the number before the trailing dot, so "10." reads back as 10.
+			get { return int.Parse(ItemNumberLabel.Text.TrimEnd('.')); }
 			set { ItemNumberLabel.Text = value.ToString() + "."; }
 		}
 
@@ -87,8 +87,8 @@ namespace TwitchChatVotingWindow.UserControls
 			{
 				disabled = value;
 
-				// Both branches use fixed colours, not the AppSettings brushes applied in the
-				// constructors.
+				// Disabled items use fixed grey colours; enabled ones get back the AppSettings
+				// brushes applied in the constructors.
 				if (disabled) {
 					// Grey out the progress bar:
 					ValueProgressBar.Background = AppSettings.bc.ConvertFrom("#AFAFAF") as System.Windows.Media.Brush;
@@ -96,8 +96,8 @@ namespace TwitchChatVotingWindow.UserControls
 				}
 				else {
 					// Re-colour the progress bar:
-					ValueProgressBar.Background = AppSettings.bc.ConvertFrom("#727272") as System.Windows.Media.Brush;
-					ValueProgressBar.Foreground = AppSettings.bc.ConvertFrom("#228BEC") as System.Windows.Media.Brush;
+					ValueProgressBar.Background = AppSettings.effectItemBackgroundBrush;
+					ValueProgressBar.Foreground = AppSettings.effectItemFillBrush;
 				}
 			}
 		}

@@ -311,8 +311,9 @@ namespace TwitchChatVotingWindow.VotingWindowConnection
                 server.ClientDisconnected -= Server_ClientDisconnected;
                 server.MessageReceived -= Server_MessageReceived;
                 server = null;
-                // Clearing the shared table also affects any other instance.
-                messageHandlers.Clear();
+                // Clearing the shared table also affects any other instance; a second instance's
+                // Destroy finds it already null.
+                messageHandlers?.Clear();
                 messageHandlers = null;
                 destroyed = true;
             }
