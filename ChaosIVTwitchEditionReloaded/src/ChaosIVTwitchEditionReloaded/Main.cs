@@ -187,7 +187,7 @@ namespace ChaosIVTwitchEditionReloaded
         {
             if (pipeClient.IsConnected)
             {
-                Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.Disconnect);
+                Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.Disconnect);
                 pipeClient.Send(b, (byte)3);
             }
         }
@@ -198,7 +198,7 @@ namespace ChaosIVTwitchEditionReloaded
         /// </summary>
         private void NUITwitchSubOnlyChkbox_OnCheckedChanged(BaseElement sender, bool newValue)
         {
-            Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.VotingWindowOptionsChanged);
+            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
             // Unlike the voting checkbox handler, this does not check IsConnected; the checkbox is
             // only enabled after ActivateNativeTwitchUIItems.
             b.Add(nUIAllowTwitchVotingChkbox.IsChecked);
@@ -209,7 +209,7 @@ namespace ChaosIVTwitchEditionReloaded
 
         private void NUITwitchVIPOnlyChkbox_OnCheckedChanged(BaseElement sender, bool newValue)
         {
-            Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.VotingWindowOptionsChanged);
+            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
             b.Add(nUIAllowTwitchVotingChkbox.IsChecked);
             b.Add(nUITwitchSubOnlyChkbox.IsChecked);
             b.Add(newValue);
@@ -220,7 +220,7 @@ namespace ChaosIVTwitchEditionReloaded
         {
             if (pipeClient.IsConnected)
             {
-                Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.VotingWindowOptionsChanged);
+                Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
                 b.Add(newValue);
                 b.Add(nUITwitchSubOnlyChkbox.IsChecked);
                 b.Add(nUITwitchVIPOnlyChkbox.IsChecked);
@@ -512,7 +512,7 @@ namespace ChaosIVTwitchEditionReloaded
         {
             // The voting result is requested here; the effect itself is deployed later when the
             // reply arrives through the action queue.
-            Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.GetVotingResult);
+            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.GetVotingResult);
             b.Add(true);
             pipeClient.Send(b, (byte)3);
 
@@ -541,7 +541,7 @@ namespace ChaosIVTwitchEditionReloaded
         /// </summary>
         private void PipeClient_Connected(object sender, EventArgs e)
         {
-            Message b = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.ModStartup);
+            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.ModStartup);
             pipeClient.Send(b, (byte)3);
 
             for (int i = 0; i < ChaosEffects.Effects.Count; i++)
@@ -550,7 +550,7 @@ namespace ChaosIVTwitchEditionReloaded
 
                 if (effect.CanBeSentToVotingWindow)
                 {
-                    Message b1 = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.AddEffectForVoting);
+                    Message b1 = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectForVoting);
                     // Every message carries the total effect count, including effects not sent,
                     // not the number that will actually arrive.
                     b1.Add(ChaosEffects.Effects.Count);
@@ -559,7 +559,7 @@ namespace ChaosIVTwitchEditionReloaded
                 }
             }
 
-            Message b2 = Message.Create(MessageSendMode.Server, (ushort)ClientMessages.AddEffectsFinished);
+            Message b2 = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectsFinished);
             pipeClient.Send(b2, (byte)3);
         }
 

@@ -4,7 +4,7 @@ namespace ChaosIVTwitchEditionReloaded.VotingWindowConnection
     public enum MessageSendMode : byte
     {
         Unreliable = 0,
-        /// <summary>Reliable: the message is sent until it reaches the voting window.</summary>
-        Server = 6
+        /// <summary>The message is sent until it reaches the voting window.</summary>
+        Reliable = 6
     }
 }
