@@ -39,8 +39,8 @@ namespace ChaosIVTwitchEditionReloaded
         public List<ChaosEffects.Effect> RecentEffects = new List<ChaosEffects.Effect>(3);
 
         // NativeUI instances
-        private bool nativeUITemp1;
-        private bool nativeUITemp2;
+        private bool connectToTwitchItemArmed;
+        private bool backToMainMenuItem8Armed;
 
         private UIMenu nUIMainMenu;
         private UIMenuItem nUITwitchItem;
@@ -155,9 +155,9 @@ namespace ChaosIVTwitchEditionReloaded
                 // The first click after the Twitch menu opens only arms this flag; Main_Tick
                 // clears it whenever the menu is closed, so a connect attempt needs a second click
                 // while the menu stays open.
-                if (!nativeUITemp1)
+                if (!connectToTwitchItemArmed)
                 {
-                    nativeUITemp1 = true;
+                    connectToTwitchItemArmed = true;
                 }
                 else
                 {
@@ -187,8 +187,8 @@ namespace ChaosIVTwitchEditionReloaded
         {
             if (pipeClient.IsConnected)
             {
-                Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.Disconnect);
-                pipeClient.Send(b, (byte)3);
+                Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.Disconnect);
+                pipeClient.Send(message, 3);
             }
         }
 
@@ -198,33 +198,33 @@ namespace ChaosIVTwitchEditionReloaded
         /// </summary>
         private void NUITwitchSubOnlyChkbox_OnCheckedChanged(BaseElement sender, bool newValue)
         {
-            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
+            Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
             // Unlike the voting checkbox handler, this does not check IsConnected; the checkbox is
             // only enabled after ActivateNativeTwitchUIItems.
-            b.Add(nUIAllowTwitchVotingChkbox.IsChecked);
-            b.Add(newValue);
-            b.Add(nUITwitchVIPOnlyChkbox.IsChecked);
-            pipeClient.Send(b, (byte)3);
+            message.Add(nUIAllowTwitchVotingChkbox.IsChecked);
+            message.Add(newValue);
+            message.Add(nUITwitchVIPOnlyChkbox.IsChecked);
+            pipeClient.Send(message, 3);
         }
 
         private void NUITwitchVIPOnlyChkbox_OnCheckedChanged(BaseElement sender, bool newValue)
         {
-            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
-            b.Add(nUIAllowTwitchVotingChkbox.IsChecked);
-            b.Add(nUITwitchSubOnlyChkbox.IsChecked);
-            b.Add(newValue);
-            pipeClient.Send(b, (byte)3);
+            Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
+            message.Add(nUIAllowTwitchVotingChkbox.IsChecked);
+            message.Add(nUITwitchSubOnlyChkbox.IsChecked);
+            message.Add(newValue);
+            pipeClient.Send(message, 3);
         }
 
         private void NUIAllowTwitchVotingChkbox_OnCheckedChanged(BaseElement sender, bool newValue)
         {
             if (pipeClient.IsConnected)
             {
-                Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
-                b.Add(newValue);
-                b.Add(nUITwitchSubOnlyChkbox.IsChecked);
-                b.Add(nUITwitchVIPOnlyChkbox.IsChecked);
-                pipeClient.Send(b, (byte)3);
+                Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.VotingWindowOptionsChanged);
+                message.Add(newValue);
+                message.Add(nUITwitchSubOnlyChkbox.IsChecked);
+                message.Add(nUITwitchVIPOnlyChkbox.IsChecked);
+                pipeClient.Send(message, 3);
 
                 // Voting state is only changed while connected; toggling the box offline sends
                 // nothing and leaves the timers alone.
@@ -261,9 +261,9 @@ namespace ChaosIVTwitchEditionReloaded
         {
             // Same arming pattern as the connect item: the first click after the effects menu
             // opens is swallowed, and Main_Tick resets the flag once the menu closes.
-            if (!nativeUITemp2)
+            if (!backToMainMenuItem8Armed)
             {
-                nativeUITemp2 = true;
+                backToMainMenuItem8Armed = true;
             }
             else
             {
@@ -340,9 +340,9 @@ namespace ChaosIVTwitchEditionReloaded
                     {
                         // Found by name rather than by reference, so the Start that runs belongs
                         // to the entry already in the list.
-                        ChaosEffects.Effect effect2 = RecentEffects.Find(x => x.Name == effect.Name);
-                        if (effect2.Start != null)
-                            effect2.Start();
+                        ChaosEffects.Effect runningEffect = RecentEffects.Find(x => x.Name == effect.Name);
+                        if (runningEffect.Start != null)
+                            runningEffect.Start();
                     }
                     else
                     {
@@ -354,19 +354,19 @@ namespace ChaosIVTwitchEditionReloaded
                             // never run together.
                             foreach (string conflict in effect.Conflicts)
                             {
-                                ChaosEffects.Effect effect2 = RecentEffects.Find(x => x.Name == conflict);
-                                if (effect2 != null)
+                                ChaosEffects.Effect conflictingEffect = RecentEffects.Find(x => x.Name == conflict);
+                                if (conflictingEffect != null)
                                 {
-                                    if (effect2.Stop != null)
-                                        effect2.Stop();
+                                    if (conflictingEffect.Stop != null)
+                                        conflictingEffect.Stop();
 
-                                    if (effect2.Timer != null)
-                                        effect2.Timer.Stop();
+                                    if (conflictingEffect.Timer != null)
+                                        conflictingEffect.Timer.Stop();
 
-                                    if (effect2.Loop != null)
-                                        Loops.Remove(effect2.Loop);
+                                    if (conflictingEffect.Loop != null)
+                                        Loops.Remove(conflictingEffect.Loop);
 
-                                    RecentEffects.Remove(effect2);
+                                    RecentEffects.Remove(conflictingEffect);
                                 }
                             }
                         }
@@ -392,22 +392,22 @@ namespace ChaosIVTwitchEditionReloaded
                             // is dropped. If every entry is a still-running timed effect, nothing
                             // is removed and the list grows to four; the fourth entry is not
                             // drawn.
-                            foreach (ChaosEffects.Effect effect2 in RecentEffects)
+                            foreach (ChaosEffects.Effect recentEffect in RecentEffects)
                             {
-                                if (effect2.Timer != null)
+                                if (recentEffect.Timer != null)
                                 {
-                                    if (effect2.Timer.ElapsedTime > effect2.Timer.Interval)
+                                    if (recentEffect.Timer.ElapsedTime > recentEffect.Timer.Interval)
                                     {
                                         // Removing during foreach is only allowed because of the
                                         // immediate break; continuing the loop would throw on the
                                         // modified collection.
-                                        RecentEffects.Remove(effect2);
+                                        RecentEffects.Remove(recentEffect);
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    RecentEffects.Remove(effect2);
+                                    RecentEffects.Remove(recentEffect);
                                     break;
                                 }
                             }
@@ -427,10 +427,10 @@ namespace ChaosIVTwitchEditionReloaded
                             Game.Console.Print("ChaosIV Debug Logging: Deploying effect failed because 'effect' was null. Trying to deploy random effect.");
 
                         // The recursive call uses the default canDeployRandomEffect, but recursion
-                        // stops at one level because effect1 is non-null there.
-                        ChaosEffects.Effect effect1 = ChaosEffects.GetRandomEffectWithExclusion(EffectType.Meta);
-                        if (effect1 != null)
-                            DeployEffect(effect1);
+                        // stops at one level because randomEffect is non-null there.
+                        ChaosEffects.Effect randomEffect = ChaosEffects.GetRandomEffectWithExclusion(EffectType.Meta);
+                        if (randomEffect != null)
+                            DeployEffect(randomEffect);
                     }
                 }
             }
@@ -512,9 +512,9 @@ namespace ChaosIVTwitchEditionReloaded
         {
             // The voting result is requested here; the effect itself is deployed later when the
             // reply arrives through the action queue.
-            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.GetVotingResult);
-            b.Add(true);
-            pipeClient.Send(b, (byte)3);
+            Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.GetVotingResult);
+            message.Add(true);
+            pipeClient.Send(message, 3);
 
             // The timer is restarted after each tick so the vote countdown bar starts again from
             // zero for the next round.
@@ -541,8 +541,8 @@ namespace ChaosIVTwitchEditionReloaded
         /// </summary>
         private void PipeClient_Connected(object sender, EventArgs e)
         {
-            Message b = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.ModStartup);
-            pipeClient.Send(b, (byte)3);
+            Message message = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.ModStartup);
+            pipeClient.Send(message, 3);
 
             for (int i = 0; i < ChaosEffects.Effects.Count; i++)
             {
@@ -550,17 +550,17 @@ namespace ChaosIVTwitchEditionReloaded
 
                 if (effect.CanBeSentToVotingWindow)
                 {
-                    Message b1 = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectForVoting);
+                    Message effectMessage = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectForVoting);
                     // Every message carries the total effect count, including effects not sent,
                     // not the number that will actually arrive.
-                    b1.Add(ChaosEffects.Effects.Count);
-                    b1.Add(effect.Name);
-                    pipeClient.Send(b1, (byte)3);
+                    effectMessage.Add(ChaosEffects.Effects.Count);
+                    effectMessage.Add(effect.Name);
+                    pipeClient.Send(effectMessage, 3);
                 }
             }
 
-            Message b2 = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectsFinished);
-            pipeClient.Send(b2, (byte)3);
+            Message finishedMessage = Message.Create(MessageSendMode.Reliable, (ushort)ClientMessages.AddEffectsFinished);
+            pipeClient.Send(finishedMessage, 3);
         }
 
         private void PipeClient_ConnectionFailed(object sender, EventArgs e)
@@ -657,20 +657,20 @@ namespace ChaosIVTwitchEditionReloaded
 
                 if (!nUITwitchMenu.isMenuOpened)
                 {
-                    nativeUITemp1 = false;
+                    connectToTwitchItemArmed = false;
                 }
 
                 if (!nUIEffectsMenu.isMenuOpened)
                 {
-                    nativeUITemp2 = false;
+                    backToMainMenuItem8Armed = false;
                 }
 
                 if (allowVoting)
                 {
                     // Polled with unreliable send every tick; a lost poll is simply replaced by
                     // the next one.
-                    Message b = Message.Create(MessageSendMode.Unreliable, (ushort)ClientMessages.GetVotesFromVotingWindow);
-                    pipeClient.Send(b, (byte)3);
+                    Message message = Message.Create(MessageSendMode.Unreliable, (ushort)ClientMessages.GetVotesFromVotingWindow);
+                    pipeClient.Send(message, 3);
                 }
 
                 // Expired timed effects are removed backwards so RemoveAt keeps the remaining
@@ -749,11 +749,11 @@ namespace ChaosIVTwitchEditionReloaded
                 {
                     // Converts elapsed time to a bar width in pixels: with ElapsedTime 15000 of
                     // Interval 30000 on a 1920-wide screen, the fill is floor(0.5 * 1920) = 960
-                    // pixels. The value is a pixel width, not seconds, despite the name.
-                    int seconds = (int)Math.Floor(Double.Parse(deployEffectTimer.ElapsedTime.ToString()) / deployEffectTimer.Interval * Game.Resolution.Width);
+                    // pixels.
+                    int fillWidth = (int)Math.Floor((double)deployEffectTimer.ElapsedTime / deployEffectTimer.Interval * Game.Resolution.Width);
                     
                     e.Graphics.DrawRectangle(new RectangleF(0, 0, Game.Resolution.Width, 18.5f), ModSettings.timerBarBackgroundColor);
-                    e.Graphics.DrawRectangle(new RectangleF(0, 0, seconds, 18.5f), ModSettings.timerBarFillColor);
+                    e.Graphics.DrawRectangle(new RectangleF(0, 0, fillWidth, 18.5f), ModSettings.timerBarFillColor);
                     if (ModSettings.showWatermark) e.Graphics.DrawText("ChaosIV", new RectangleF(Game.Resolution.Width / 2f - 200 / 2, 0, 200, 20), TextAlignment.Center, ModSettings.timerBarWatermarkTextColor, fontWatermark);
                 }
                 #endregion
@@ -766,7 +766,7 @@ namespace ChaosIVTwitchEditionReloaded
 
                     // The remaining-time bar shrinks from 450 pixels: at 10000 ms elapsed of a
                     // 40000 ms interval it is (30000/40000)*450 = 337.5 pixels wide.
-                    if(effect0.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 479, (float)(((double)((effect0.Timer).Interval - (effect0.Timer).ElapsedTime) / (effect0.Timer).Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
+                    if(effect0.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 479, (float)((double)(effect0.Timer.Interval - effect0.Timer.ElapsedTime) / effect0.Timer.Interval * 450), 27, ModSettings.recentEffectsTimerFillColor);
                     e.Graphics.DrawText(effect0.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize0.Width / 2), Game.Resolution.Height / 2 - 490, textSize0.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                 }
                 if (RecentEffects.Count >= 2)
@@ -774,7 +774,7 @@ namespace ChaosIVTwitchEditionReloaded
                     ChaosEffects.Effect effect1 = RecentEffects[1];
                     Size textSize1 = TextRenderer.MeasureText(effect1.Name, effectFont.WindowsFont);
 
-                    if (effect1.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 432, (float)(((double)((effect1).Timer.Interval - (effect1).Timer.ElapsedTime) / (effect1).Timer.Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
+                    if (effect1.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 432, (float)((double)(effect1.Timer.Interval - effect1.Timer.ElapsedTime) / effect1.Timer.Interval * 450), 27, ModSettings.recentEffectsTimerFillColor);
                     e.Graphics.DrawText(effect1.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize1.Width / 2), Game.Resolution.Height / 2 - 445, textSize1.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                 }
                 if (RecentEffects.Count >= 3)
@@ -789,23 +789,23 @@ namespace ChaosIVTwitchEditionReloaded
                         {
                             Size textSize2 = TextRenderer.MeasureText(effect2.Name, effectFont.WindowsFont);
 
-                            if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)(((double)((effect2).Timer.Interval - (effect2).Timer.ElapsedTime) / (effect2).Timer.Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
+                            if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)((double)(effect2.Timer.Interval - effect2.Timer.ElapsedTime) / effect2.Timer.Interval * 450), 27, ModSettings.recentEffectsTimerFillColor);
                             e.Graphics.DrawText(effect2.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize2.Width / 2), Game.Resolution.Height / 2 - 400, textSize2.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                         }
                     }
                     else if (effect2.ID == 154)
                     {
-                        Size textSize3 = TextRenderer.MeasureText(effect2.Name, effectFont.WindowsFont);
+                        Size textSize2 = TextRenderer.MeasureText(effect2.Name, effectFont.WindowsFont);
 
-                        if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)(((double)((effect2).Timer.Interval - (effect2).Timer.ElapsedTime) / (effect2).Timer.Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
-                        e.Graphics.DrawText(ChaosEffects.TeleportName, new RectangleF(Game.Resolution.Width / 2 - (textSize3.Width / 2), Game.Resolution.Height / 2 - 400, textSize3.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
+                        if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)((double)(effect2.Timer.Interval - effect2.Timer.ElapsedTime) / effect2.Timer.Interval * 450), 27, ModSettings.recentEffectsTimerFillColor);
+                        e.Graphics.DrawText(ChaosEffects.TeleportName, new RectangleF(Game.Resolution.Width / 2 - (textSize2.Width / 2), Game.Resolution.Height / 2 - 400, textSize2.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                     }
                     else
                     {
-                        Size textSize4 = TextRenderer.MeasureText(effect2.Name, effectFont.WindowsFont);
+                        Size textSize2 = TextRenderer.MeasureText(effect2.Name, effectFont.WindowsFont);
 
-                        if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)(((double)((effect2).Timer.Interval - (effect2).Timer.ElapsedTime) / (effect2).Timer.Interval) * 450), 27, ModSettings.recentEffectsTimerFillColor);
-                        e.Graphics.DrawText(effect2.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize4.Width / 2), Game.Resolution.Height / 2 - 400, textSize4.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
+                        if (effect2.Timer != null) e.Graphics.DrawRectangle(Game.Resolution.Width / 2, Game.Resolution.Height / 2 - 387, (float)((double)(effect2.Timer.Interval - effect2.Timer.ElapsedTime) / effect2.Timer.Interval * 450), 27, ModSettings.recentEffectsTimerFillColor);
+                        e.Graphics.DrawText(effect2.Name, new RectangleF(Game.Resolution.Width / 2 - (textSize2.Width / 2), Game.Resolution.Height / 2 - 400, textSize2.Width + 2, 30), TextAlignment.Center, ModSettings.recentEffectsTextColor, effectFont);
                     }
                 }
                 #endregion
