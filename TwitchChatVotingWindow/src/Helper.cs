@@ -10,8 +10,7 @@ namespace TwitchChatVotingWindow
             {
                 // With no matching process, indexing [0] throws, so the catch returns null. With
                 // several, the first is returned.
-                Process process = Process.GetProcessesByName("GTAIV")[0];
-                return process;
+                return Process.GetProcessesByName("GTAIV")[0];
             }
             catch
             {

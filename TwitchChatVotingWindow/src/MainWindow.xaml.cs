@@ -100,26 +100,26 @@ namespace TwitchChatVotingWindow
                 if (sendResult)
                 {
                     // Get the highest percent number
-                    List<int> tmp = new List<int>();
+                    List<int> percents = new List<int>();
                     for (int i = 0; i < this.currentEffectItems.Count; i++)
                     {
                         // The percent sign is stripped so the label text parses as an integer;
                         // items at 0% are left out, so an effect nobody voted for can never win.
-                        int tmpInt = Int32.Parse(this.currentEffectItems[i].ValuePercentLabel.Text.Replace('%', '\0'));
-                        if(tmpInt != 0)
+                        int percent = Int32.Parse(this.currentEffectItems[i].ValuePercentLabel.Text.Replace('%', '\0'));
+                        if(percent != 0)
                         {
-                            tmp.Add(tmpInt);
+                            percents.Add(percent);
                         }
                     }
 
-                    if(tmp.Count != 0)
+                    if(percents.Count != 0)
                     {
                         // Get the effect to activate
-                        double result = tmp.Max();
+                        int highestPercent = percents.Max();
                         for (int i = 0; i < this.currentEffectItems.Count; i++)
                         {
-                            int tmpInt = Int32.Parse(this.currentEffectItems[i].ValuePercentLabel.Text.Replace('%', '\0'));
-                            if (tmpInt == result)
+                            int percent = Int32.Parse(this.currentEffectItems[i].ValuePercentLabel.Text.Replace('%', '\0'));
+                            if (percent == highestPercent)
                             {
                                 deployEffect = this.currentEffectItems[i].EffectName;
                                 break;
@@ -177,7 +177,7 @@ namespace TwitchChatVotingWindow
             List<int> rndEffects = new List<int>();
             // The drawing runs on a worker thread, and only the control creation is sent back to
             // the UI thread.
-            Task rndTask = Task.Run(() =>
+            Task.Run(() =>
             {
                 while(true)
                 {
@@ -192,7 +192,7 @@ namespace TwitchChatVotingWindow
                     {
                         // Draws are repeated until all three indices differ, so the same effect is
                         // never offered twice in one round.
-                        if (ContainsAnyIndenticalNumbers(rndEffects))
+                        if (ContainsAnyIdenticalNumbers(rndEffects))
                         {
                             rndEffects.Clear();
                         }
@@ -213,12 +213,12 @@ namespace TwitchChatVotingWindow
                     for (int i = 0; i < rndEffects.Count; i++)
                     {
                         effectNumber++;
-                        EffectItem tmpEffectItem = new EffectItem(this.EffectsList[rndEffects[i]]);
-                        tmpEffectItem.ItemNumber = this.effectNumber;
-                        currentEffectItems.Add(tmpEffectItem);
+                        EffectItem effectItem = new EffectItem(this.EffectsList[rndEffects[i]]);
+                        effectItem.ItemNumber = this.effectNumber;
+                        currentEffectItems.Add(effectItem);
 
-                        this.EffectContainer.Children.Add(tmpEffectItem);
-                        tmpEffectItem.PerformFadeInAnimation(TimeSpan.FromSeconds(0.7));
+                        this.EffectContainer.Children.Add(effectItem);
+                        effectItem.PerformFadeInAnimation(TimeSpan.FromSeconds(0.7));
                     }
 
                     // The fourth item always takes the last number of the round, for example 4 or
@@ -226,12 +226,12 @@ namespace TwitchChatVotingWindow
                     if(currentEffectItems.Count == 3)
                     {
                         effectNumber++;
-                        EffectItem tmpEffectItem = new EffectItem("Random Effect");
-                        tmpEffectItem.ItemNumber = this.effectNumber;
-                        currentEffectItems.Add(tmpEffectItem);
+                        EffectItem effectItem = new EffectItem("Random Effect");
+                        effectItem.ItemNumber = this.effectNumber;
+                        currentEffectItems.Add(effectItem);
 
-                        this.EffectContainer.Children.Add(tmpEffectItem);
-                        tmpEffectItem.PerformFadeInAnimation(TimeSpan.FromSeconds(0.7));
+                        this.EffectContainer.Children.Add(effectItem);
+                        effectItem.PerformFadeInAnimation(TimeSpan.FromSeconds(0.7));
                     }
                 });
             });
@@ -259,7 +259,7 @@ namespace TwitchChatVotingWindow
         /// <summary>
         /// True when any value occurs more than once, for example [2, 5, 2].
         /// </summary>
-        public bool ContainsAnyIndenticalNumbers(List<int> list)
+        public bool ContainsAnyIdenticalNumbers(List<int> list)
         {
             var result = list.GroupBy(x => x).Where(g => g.Count() > 1).Select(y => y.Key).ToList();
             if (result.Count != 0)

@@ -127,7 +127,7 @@ namespace TwitchChatVotingWindow.UserControls
 			Storyboard.SetTargetProperty(opacityAnimation, new System.Windows.PropertyPath(OpacityProperty));
 
 			// Set method to run whenever the animation is done:
-			sb.Completed += delegate (object e, EventArgs g) {
+			sb.Completed += delegate (object sender, EventArgs e) {
 				IsFadeInAnimComplete = true;
 			};
 
@@ -157,7 +157,7 @@ namespace TwitchChatVotingWindow.UserControls
 			Storyboard.SetTargetProperty(opacityAnimation, new System.Windows.PropertyPath(OpacityProperty));
 
 			// Set method to run whenever the animation is done:
-			sb.Completed += delegate (object e, EventArgs g) {
+			sb.Completed += delegate (object sender, EventArgs e) {
 				IsFadeOutAnimComplete = true;
 			};
 

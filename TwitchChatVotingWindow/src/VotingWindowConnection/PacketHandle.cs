@@ -4,8 +4,6 @@ namespace TwitchChatVotingWindow.VotingWindowConnection
 {
 	class PacketHandle
 	{
-        private static bool tempBool1;
-
         internal static void HandleStartPacket(ServerClient fromClient, Message message)
         {
             // Start and stop both reset this counter, so each connection begins at zero.
@@ -31,12 +29,12 @@ namespace TwitchChatVotingWindow.VotingWindowConnection
             // Reads the count, then the name, in the sender's order. The count is the expected
             // total. The log fires only when the list reaches it, which holds only if the list was
             // emptied before the batch.
-            int packetId = message.GetInt();
+            int effectCount = message.GetInt();
             string effectName = message.GetString();
             MainWindow.instance.EffectsList.Add(effectName);
-            if (MainWindow.instance.EffectsList.Count == packetId)
+            if (MainWindow.instance.EffectsList.Count == effectCount)
             {
-                Console.WriteLine("Received all {0} effects. (Count: {1})", packetId, MainWindow.instance.EffectsList.Count);
+                Console.WriteLine("Received all {0} effects. (Count: {1})", effectCount, MainWindow.instance.EffectsList.Count);
             }
         }
 
@@ -47,8 +45,8 @@ namespace TwitchChatVotingWindow.VotingWindowConnection
 
         internal static void HandleClearEffectsPacket(ServerClient fromClient, Message message)
         {
-            bool trueClear = message.GetBool();
-            MainWindow.instance.ClearEffectsList(trueClear, true);
+            bool sendResult = message.GetBool();
+            MainWindow.instance.ClearEffectsList(sendResult, true);
         }
 
         internal static void HandleRandomizeEffectsPacket(ServerClient fromClient, Message message)
